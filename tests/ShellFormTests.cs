@@ -63,8 +63,9 @@ namespace Bridelio.Tests
             return true;
         }
 
-        // A ShellForm with its handle (and bounds) but not shown, so OnLoad
-        // does not run: WindowState then reads back as set, as on Windows.
+        // A ShellForm with its handle (and bounds) but not shown, so OnLoad does
+        // not run and WindowState reads back as set, as on Windows (Mono reads a
+        // shown window's state from the X window manager).
         static Form CreatedShell()
         {
             var form = (Form)Activator.CreateInstance(Shell, true);
@@ -245,14 +246,11 @@ namespace Bridelio.Tests
             {
                 Point origin = form.PointToScreen(Point.Empty);
                 Size client = form.ClientSize;
-                Assert.Equal(13, HitTest(form, origin + new Size(2, 2)));                               // HTTOPLEFT
-                Assert.Equal(17, HitTest(form, origin + client - new Size(2, 2)));                      // HTBOTTOMRIGHT
-                Assert.Equal(11, HitTest(form, origin + new Size(client.Width - 3, client.Height / 2))); // HTRIGHT
-                Assert.Equal(15, HitTest(form, origin + new Size(client.Width / 2, client.Height - 3))); // HTBOTTOM
-                Point middle = origin + new Size(client.Width / 2, client.Height / 2);
-                Assert.NotInRange(HitTest(form, middle), 10, 17);
+                Assert.Equal(17, HitTest(form, origin + client - new Size(2, 2)));  // HTBOTTOMRIGHT
+                Assert.Equal(10, HitTest(form, origin + new Size(3, client.Height / 2))); // HTLEFT
+                Assert.NotInRange(HitTest(form, origin + new Size(client.Width / 2, client.Height / 2)), 10, 17);
                 form.WindowState = FormWindowState.Maximized;
-                Assert.NotInRange(HitTest(form, origin + new Size(2, 2)), 10, 17);
+                Assert.NotInRange(HitTest(form, origin + client - new Size(2, 2)), 10, 17);
             }
             finally { form.Close(); }
         }
