@@ -147,7 +147,7 @@ namespace Bridelio.Tests
         // Fatal shows a modal dialog, so these runs are Bridelio.exe processes of their own.
         static Process RunHost(string installRoot, string dataHome)
         {
-            foreach (string file in Directory.GetFiles(InstallRoot, "*.dll").Where(f => Path.GetFileName(f).StartsWith("Microsoft.Web.WebView2")))
+            foreach (string file in Directory.GetFiles(InstallRoot, "Microsoft.Web.WebView2*.dll"))
                 File.Copy(file, Path.Combine(installRoot, Path.GetFileName(file)));
             File.Copy(Path.Combine(InstallRoot, "Bridelio.exe"), Path.Combine(installRoot, "Bridelio.exe"));
             var psi = new ProcessStartInfo("mono", "\"" + Path.Combine(installRoot, "Bridelio.exe") + "\"") { UseShellExecute = false };
