@@ -429,7 +429,7 @@ namespace Bridelio
         {
             base.OnLoad(e);
             try { Directory.CreateDirectory(stateDir); } catch (Exception) { }
-            log = OpenLog(Path.Combine(stateDir, "host.log"));
+            log = OpenLog(LogPath);
             Log("host start " + DateTime.Now.ToString("s") + " appDir=" + appDir);
             Log("dpi scale " + DpiScale.ToString("0.##")
                 + " window=" + Width + "x" + Height
