@@ -20,7 +20,7 @@ namespace Bridelio
     // Native host: frameless window with custom top-right caption controls,
     // drag/resize driven by web messages, and a WebView2 surface over the local
     // engine. The engine is spawned from the install root with its stdout/stderr
-    // drained to %LOCALAPPDATA%\Snowfield\host\host.log. Closing sends stdin EOF,
+    // drained to %LOCALAPPDATA%\Bridelio\host\host.log. Closing sends stdin EOF,
     // then kills the process tree if the engine does not exit in time.
     internal sealed class ShellForm : Form
     {
@@ -29,7 +29,7 @@ namespace Bridelio
         private const int KillGraceMs = 4000;
         private const int MaxNavigationAttempts = 25;
 
-        // OpenCSS window target: 1440x900 CSS px on first launch; minimum 1024x640 CSS px.
+        // Window target: 1440x900 CSS px on first launch; minimum 1024x640 CSS px.
         private const int OpenCssWidth = 1440;
         private const int OpenCssHeight = 900;
         private const int MinCssWidth = 1024;
