@@ -779,11 +779,9 @@ namespace Bridelio
                   + ",pref:(document.cookie.match(/akari-preferences-v1=([^;]*)/)||['',''])[1].slice(0,160)"
                   + ",tokens:!!getComputedStyle(document.documentElement).getPropertyValue('--md-sys-color-surface')"
                   + ",bridge:!!window.__sfOauthBridge});})()";
-                string result = await core.ExecuteScriptAsync(js);
-                Log("viewport " + result);
+                Log("viewport " + await core.ExecuteScriptAsync(js));
                 await Task.Delay(4500);
-                string result2 = await core.ExecuteScriptAsync(js);
-                Log("theme-settled " + result2);
+                Log("theme-settled " + await core.ExecuteScriptAsync(js));
             }
             catch (Exception e)
             {
